@@ -1,0 +1,109 @@
+using System.Net;
+using System.Text;
+using jallano.Devices;
+
+
+namespace jallano
+{
+    class FirmwareUpdater
+    {
+        /// <summary>
+        /// This class deals with downloading the firmware to the various devices
+        /// </summary>
+
+        private Device device;
+        private string devicestring;
+        private string type;
+
+        public FirmwareUpdater(Device device)
+        {
+            this.device = device;
+            mapDeviceToString();
+            mapTypeToString();
+        }
+
+        public void Update()
+        {
+            if (devicestring == FirmwareRecord.DEVICE_FLEX)
+            {
+                updateFlex();
+                return;
+            }
+
+            if (devicestring == FirmwareRecord.DEVICE_ITACH)
+            {
+                updateiTach();
+                return;
+            }
+
+        }
+
+        private void updateFlex()
+        {
+            FirmwareDownloader firmwareDownloader = new FirmwareDownloader();
+            FirmwareUploader firmwareUploader = new FirmwareUploader(device);
+
+            // Get the firmware from Box.net
+            byte[] firmware  =  firmwareDownloader.DownloadFile(devicestring, FirmwareRecord.ASSET_FIRMWARE, type);
+
+            // Upload the firmware.
+            firmwareUploader.UploadFlexFirmware(firmware, updateFlexWebpages);
+
+        }
+
+        private void updateFlexWebpages(Device device, UploadDataCompletedEventArgs e)
+        {        
+            
+        }
+
+        private void updateiTach()
+        {
+            FirmwareDownloader firmwareDownloader = new FirmwareDownloader();
+            FirmwareUploader firmwareUploader = new FirmwareUploader(device);
+
+            // Get the firmware from Box.net
+            byte[] firmware = firmwareDownloader.DownloadFile(devicestring, FirmwareRecord.ASSET_FIRMWARE, type);
+
+            firmwareUploader.UploadiTachFirmware(Encoding.UTF8.GetString(firmware), uploadiTachWebpages);
+        }
+
+        private void uploadiTachWebpages(int status, string message)
+        {
+            
+        }
+
+        private void mapDeviceToString()
+        {
+            if (device is Flex){
+                devicestring = FirmwareRecord.DEVICE_FLEX;
+                return; 
+            } 
+        
+            if (device is iTach){
+                devicestring = FirmwareRecord.DEVICE_ITACH;
+                return;
+            }
+
+            if (device is GC100)
+            {
+                devicestring = FirmwareRecord.DEVICE_GC100;
+                return;
+            }
+
+            
+        }
+
+        private void mapTypeToString()
+        {
+            if (device.IsWifi())
+            {
+                type = FirmwareRecord.TYPE_WIFI;
+                return; 
+            }
+          
+            type = FirmwareRecord.TYPE_ETHERNET;
+        }
+
+    }
+
+}

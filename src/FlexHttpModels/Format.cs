@@ -1,0 +1,12 @@
+using jallano.FlexHttpModels;
+
+namespace jallano.FlexHttpModels
+{
+    class Format : PostableModel
+    {
+        protected override string PATH
+        {
+            get { return "/api/v1/disk/format/"; }
+        }
+    }
+}
