@@ -18,7 +18,7 @@ namespace jallano
         private WebClient client;
         private IEnumerable<FirmwareRecord> records;
 
-        private string FIRMWARE_CSV_LOCATION = "https://files.example/shared/static/firmware.csv";
+        private string FIRMWARE_CSV_LOCATION = Environment.GetEnvironmentVariable("FIRMWARE_CSV_LOCATION") ?? "https://files.example/shared/static/firmware.csv";
 
         public FirmwareDownloader()
         {

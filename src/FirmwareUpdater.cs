@@ -1,3 +1,4 @@
+using System.IO;
 using System.Net;
 using System.Text;
 using jallano.Devices;
@@ -5,7 +6,7 @@ using jallano.Devices;
 
 namespace jallano
 {
-    class FirmwareUpdater
+    public class FirmwareUpdater
     {
         /// <summary>
         /// This class deals with downloading the firmware to the various devices
@@ -53,7 +54,21 @@ namespace jallano
 
         private void updateFlexWebpages(Device device, UploadDataCompletedEventArgs e)
         {        
-            
+            if (e.Error != null || e.Cancelled)
+            {
+                return;
+            }
+
+            FirmwareUploader firmwareUploader = new FirmwareUploader(device);
+            if (!firmwareUploader.WaitUntilAvailable(60))
+            {
+                return;
+            }
+
+            string zipPath = downloadWebpages();
+            firmwareUploader.AddFlexZippedPages(zipPath);
+            File.Delete(zipPath);
+            firmwareUploader.StartFlexUpload((d, wasCancelled, error) => { });
         }
 
         private void updateiTach()
@@ -69,7 +84,33 @@ namespace jallano
 
         private void uploadiTachWebpages(int status, string message)
         {
-            
+            if (status != FirmwareUploader.ITACH_SUCCESS)
+            {
+                return;
+            }
+
+            FirmwareUploader firmwareUploader = new FirmwareUploader(device);
+            string zipPath = downloadWebpages();
+            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(folder);
+            firmwareUploader.ExtractZipFile(zipPath, null, folder);
+            File.Delete(zipPath);
+
+            foreach (string path in Directory.GetFiles(folder))
+            {
+                firmwareUploader.UploadiTachPage(path, Path.GetFileName(path));
+            }
+            Directory.Delete(folder, true);
+        }
+
+        /// <summary>
+        /// Downloads the web pages of this device and type into a temporary zip file, and returns its path
+        /// </summary>
+        private string downloadWebpages()
+        {
+            string zipPath = Path.GetTempFileName();
+            File.WriteAllBytes(zipPath, new FirmwareDownloader().DownloadFile(devicestring, FirmwareRecord.ASSET_WEB, type));
+            return zipPath;
         }
 
         private void mapDeviceToString()

@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading.Tasks;
-using System.IO.Compression;
 
 namespace jallano
 {
@@ -441,6 +440,7 @@ namespace jallano
             try
             {
                 zipFile = new ZipFile(File.OpenRead(archiveFilenameIn));
+                zipFile.Password = password;
 
                 foreach (ZipEntry entry in zipFile)
                 {
@@ -454,6 +454,10 @@ namespace jallano
 
                     Stream zipStream = zipFile.GetInputStream(entry);
                     StreamReader reader = new StreamReader(zipStream);
+                    using (FileStream streamWriter = File.Create(Path.Combine(outFolder, entryFileName)))
+                    {
+                        reader.BaseStream.CopyTo(streamWriter);
+                    }
                 }
             }
             finally

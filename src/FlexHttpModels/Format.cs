@@ -2,7 +2,7 @@ using jallano.FlexHttpModels;
 
 namespace jallano.FlexHttpModels
 {
-    class Format : PostableModel
+    public class Format : PostableModel
     {
         protected override string PATH
         {
