@@ -91,8 +91,7 @@ namespace jallano
 
             FirmwareUploader firmwareUploader = new FirmwareUploader(device);
             string zipPath = downloadWebpages();
-            string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
-            Directory.CreateDirectory(folder);
+            string folder = Directory.CreateTempSubdirectory().FullName;
             firmwareUploader.ExtractZipFile(zipPath, null, folder);
             File.Delete(zipPath);
 

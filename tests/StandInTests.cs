@@ -115,17 +115,17 @@ namespace jallano.Tests
         }
 
         [Fact]
-        public void LearnsAnIrCodeOrTimesOut()
+        public async Task LearnsAnIrCodeOrTimesOut()
         {
             Flex device = Flex("710-2000-13");
             Task<string> learned = Task.Run(() => device.GetNewLearner().Learn(10000));
             Code code = new Code { frequency = 40000, repeat = 1, irCode = "5,6,7" };
             code.setIrPort(2);
-            while (!learned.Wait(200))
+            while (await Task.WhenAny(learned, Task.Delay(200)) != learned)
             {
                 code.Post("127.0.0.1").Close();
             }
-            Assert.Equal("sendir,1:2,1,40000,1,1,5,6,7", learned.Result);
+            Assert.Equal("sendir,1:2,1,40000,1,1,5,6,7", await learned);
 
             Assert.Throws<TimeoutException>(() => device.GetNewLearner().Learn(300));
         }
