@@ -46,6 +46,10 @@ namespace jallano
 
             // Get the firmware from Box.net
             byte[] firmware  =  firmwareDownloader.DownloadFile(devicestring, FirmwareRecord.ASSET_FIRMWARE, type);
+            if (firmware == null)
+            {
+                return;
+            }
 
             // Upload the firmware.
             firmwareUploader.UploadFlexFirmware(firmware, updateFlexWebpages);
@@ -66,6 +70,10 @@ namespace jallano
             }
 
             string zipPath = downloadWebpages();
+            if (zipPath == null)
+            {
+                return;
+            }
             firmwareUploader.AddFlexZippedPages(zipPath);
             File.Delete(zipPath);
             firmwareUploader.StartFlexUpload((d, wasCancelled, error) => { });
@@ -78,6 +86,10 @@ namespace jallano
 
             // Get the firmware from Box.net
             byte[] firmware = firmwareDownloader.DownloadFile(devicestring, FirmwareRecord.ASSET_FIRMWARE, type);
+            if (firmware == null)
+            {
+                return;
+            }
 
             firmwareUploader.UploadiTachFirmware(Encoding.UTF8.GetString(firmware), uploadiTachWebpages);
         }
@@ -91,6 +103,10 @@ namespace jallano
 
             FirmwareUploader firmwareUploader = new FirmwareUploader(device);
             string zipPath = downloadWebpages();
+            if (zipPath == null)
+            {
+                return;
+            }
             string folder = Directory.CreateTempSubdirectory().FullName;
             firmwareUploader.ExtractZipFile(zipPath, null, folder);
             File.Delete(zipPath);
@@ -103,12 +119,17 @@ namespace jallano
         }
 
         /// <summary>
-        /// Downloads the web pages of this device and type into a temporary zip file, and returns its path
+        /// Downloads the web pages of this device and type into a temporary zip file, and returns its path, or null when the catalogue lists none
         /// </summary>
         private string downloadWebpages()
         {
+            byte[] pages = new FirmwareDownloader().DownloadFile(devicestring, FirmwareRecord.ASSET_WEB, type);
+            if (pages == null)
+            {
+                return null;
+            }
             string zipPath = Path.GetTempFileName();
-            File.WriteAllBytes(zipPath, new FirmwareDownloader().DownloadFile(devicestring, FirmwareRecord.ASSET_WEB, type));
+            File.WriteAllBytes(zipPath, pages);
             return zipPath;
         }
 

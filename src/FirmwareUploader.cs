@@ -2,10 +2,12 @@ using ICSharpCode.SharpZipLib.Zip;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace jallano
@@ -99,18 +101,27 @@ namespace jallano
             {
                 finishedCallback = callback;
 
-                for (int i = 0; i < howManyAtOnce; i++)
-                    UploadNext();
+                lock (this)
+                {
+                    for (int i = 0; i < howManyAtOnce; i++)
+                        UploadNext();
+                }
             }
 
             private void StringUploadDone(object sender, UploadStringCompletedEventArgs response)
             {
-                UploadDone(response.Cancelled, response.Error);
+                lock (this)
+                {
+                    UploadDone(response.Cancelled, response.Error);
+                }
             }
 
             private void DataUploadDone(object sender, UploadDataCompletedEventArgs response)
             {
-                UploadDone(response.Cancelled, response.Error);
+                lock (this)
+                {
+                    UploadDone(response.Cancelled, response.Error);
+                }
             }
 
             private void UploadDone(bool wasCancelled, Exception error)
@@ -216,6 +227,7 @@ namespace jallano
         {
             Ping x = new Ping();
             int interval = 0; 
+            Stopwatch watch = Stopwatch.StartNew();
 
             // ping every second until we get a response
             PingReply reply;
@@ -229,7 +241,10 @@ namespace jallano
                     return false;
                 }
 
-
+                if (reply.Status != IPStatus.Success)
+                {
+                    Thread.Sleep(Math.Max(0, interval * 1000 - (int)watch.ElapsedMilliseconds));
+                }
             } while (reply.Status != IPStatus.Success);
 
             return true; 
@@ -350,6 +365,7 @@ namespace jallano
             if(response.Contains("System Is Locked")){
                 gcCon.DisconnectTcp();
                 callback(ITACH_LOCKED, "Unit is Locked");
+                return;
             }
 
             if (response.Contains("UserName")){
@@ -357,11 +373,13 @@ namespace jallano
                 if (response.Contains("ERROR")){
                     gcCon.DisconnectTcp();
                     callback(ITACH_AUTHENTICATION_FAILED, "Username not recognized");
+                    return;
                 } else if (response.Contains("Password")){
                     response = gcCon.RunCommand(Password + "\r", new string[] {"ERROR", "710", "700"});
                     if (response.Contains("ERROR")){
                         gcCon.DisconnectTcp();
                         callback(ITACH_AUTHENTICATION_FAILED, "Invalid Password");
+                        return;
                     }
                 }
             }
@@ -384,6 +402,11 @@ namespace jallano
                     
                     callback(ITACH_SUCCESS, "");
                     gcCon.DisconnectTcp();
+                }
+                else
+                {
+                    gcCon.DisconnectTcp();
+                    callback(ITACH_UPLOAD_FAILED, "Unexpected response: " + response);
                 }
 
                 return;
@@ -416,11 +439,11 @@ namespace jallano
 
                         #region Create client
                         Stream stream = zipFile.GetInputStream(entry);
-                        StreamReader reader = new StreamReader(stream);
-                        string filedata = reader.ReadToEnd();
+                        MemoryStream filedata = new MemoryStream();
+                        stream.CopyTo(filedata);
 
                         #endregion
-                        queue.Enqueue(new FileUpload(filename, filedata));
+                        queue.Enqueue(new FileUpload(filename, filedata.ToArray()));
                     }
                 }
             }

@@ -48,7 +48,7 @@ namespace jallano.Tests
                 foreach ((string name, string text) in files)
                 {
                     stream.PutNextEntry(new ZipEntry(name));
-                    stream.Write(Encoding.ASCII.GetBytes(text));
+                    stream.Write(Encoding.Latin1.GetBytes(text));
                 }
             }
             return zip.ToArray();
@@ -161,7 +161,7 @@ namespace jallano.Tests
         public void UploadsTheFlexPageQueue()
         {
             string zip = Path.GetTempFileName();
-            File.WriteAllBytes(zip, Zip(null, ("web/index.htm", "index"), ("web/style.css", "style")));
+            File.WriteAllBytes(zip, Zip(null, ("web/index.htm", "index"), ("web/style.css", "\x1f\x8b\xff\x80")));
             FirmwareUploader uploader = new FirmwareUploader(Flex("710-2000-13"));
             uploader.AddFlexZippedPages(zip);
             uploader.AddFlexPageFile("success.html", "done");
@@ -169,6 +169,7 @@ namespace jallano.Tests
             Exception error = Await<Exception>(done => uploader.StartFlexUpload((d, cancelled, err) => done(cancelled ? new OperationCanceledException() : err)));
             Assert.Null(error);
             WaitFor(s => s.Pages.ContainsKey("index.htm") && s.Pages["style.css"].Encoding == "gzip" && s.Pages["success.html"].Encoding == null);
+            Assert.Equal(new byte[] { 0x1f, 0x8b, 0xff, 0x80 }, standIn.Pages["style.css"].Content);
         }
 
         [Fact]
@@ -235,6 +236,9 @@ namespace jallano.Tests
         [Fact]
         public void UpdatesAniTachWithFirmwareAndPages()
         {
+            Share("flex", "wifi", new byte[0], new byte[0]);
+            new FirmwareUpdater(new iTach { Address = "127.0.0.1", Model = "iTachIP2IR", Version = "710-1005-05" }).Update();
+
             Share("itach", "ethernet", Encoding.ASCII.GetBytes(":00000001FF\r\n"), Zip(null, ("index.htm", "<p>i</p>"), ("b.js", "b")));
 
             new FirmwareUpdater(new iTach { Address = "127.0.0.1", Model = "iTachIP2IR", Version = "710-1005-05" }).Update();

@@ -33,10 +33,11 @@ namespace jallano.FlexHttpModels
             request.ContentType = "application/json";
             request.Method = "GET";
 
-            WebResponse response = request.GetResponse();
-            StreamReader reader = new StreamReader(response.GetResponseStream());
-
-            return JsonConvert.DeserializeObject<T>(reader.ReadToEnd());
+            using (WebResponse response = request.GetResponse())
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return JsonConvert.DeserializeObject<T>(reader.ReadToEnd());
+            }
         }
     }
 }
