@@ -19,7 +19,7 @@ namespace jallano
             public FlexVersionException(string message) : base(message) { }
         }
 
-        #region UploadWhateverQueueThingyMaBob
+        #region Upload queue
         private class FileUpload
         {
             #region constructors
@@ -225,7 +225,7 @@ namespace jallano
         /// <returns></returns>
         public bool WaitUntilAvailable(int secondsToWait)
         {
-            Ping x = new Ping();
+            Ping ping = new Ping();
             int interval = 0; 
             Stopwatch watch = Stopwatch.StartNew();
 
@@ -233,7 +233,7 @@ namespace jallano
             PingReply reply;
             do
             {
-                reply = x.Send(Device.Address,1000);
+                reply = ping.Send(Device.Address,1000);
                 interval ++;
 
                 if (interval >= secondsToWait && reply.Status != IPStatus.Success)
@@ -437,7 +437,7 @@ namespace jallano
                         string filename = Path.GetFileName(entry.Name);
                         #endregion
 
-                        #region Create client
+                        #region Read contents
                         Stream stream = zipFile.GetInputStream(entry);
                         MemoryStream filedata = new MemoryStream();
                         stream.CopyTo(filedata);
