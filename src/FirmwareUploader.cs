@@ -476,10 +476,9 @@ namespace jallano
                     string entryFileName = Path.GetFileName(entry.Name);
 
                     Stream zipStream = zipFile.GetInputStream(entry);
-                    StreamReader reader = new StreamReader(zipStream);
                     using (FileStream streamWriter = File.Create(Path.Combine(outFolder, entryFileName)))
                     {
-                        reader.BaseStream.CopyTo(streamWriter);
+                        zipStream.CopyTo(streamWriter);
                     }
                 }
             }
@@ -575,25 +574,25 @@ namespace jallano
 
             // --------125282808721657--
             data.AddRange(GCConnect.StrToByteArray("--125282808721657"));
-            data.Add((byte)13);
-            data.Add((byte)10);
+            data.Add(13);
+            data.Add(10);
             data.AddRange(GCConnect.StrToByteArray("Content-Disposition: form-data; name=\"i\"; filename=\""));
             data.AddRange(GCConnect.StrToByteArray(targetFilename));
-            data.Add((byte)34);
-            data.Add((byte)13);
-            data.Add((byte)10);
+            data.Add(34);
+            data.Add(13);
+            data.Add(10);
             data.AddRange(GCConnect.StrToByteArray("Content-Type: application/octet-stream"));
-            data.Add((byte)13);
-            data.Add((byte)10);
-            data.Add((byte)13);
-            data.Add((byte)10);
+            data.Add(13);
+            data.Add(10);
+            data.Add(13);
+            data.Add(10);
             foreach (byte content in filecontents)
                 data.Add(content);
-            data.Add((byte)13);
-            data.Add((byte)10);
+            data.Add(13);
+            data.Add(10);
             data.AddRange(GCConnect.StrToByteArray("--125282808721657--"));
-            data.Add((byte)13);
-            data.Add((byte)10);
+            data.Add(13);
+            data.Add(10);
             #endregion
 
             try
@@ -605,7 +604,7 @@ namespace jallano
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 StreamReader reader = new StreamReader(response.GetResponseStream());
-                string value = reader.ReadToEnd();
+                reader.ReadToEnd();
                 response.Close();
                 reader.Close();
             }
